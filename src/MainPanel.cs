@@ -48,6 +48,10 @@ namespace WelmeTix
         /// </summary>
         static readonly WorkflowDef[] Workflows = new[]
         {
+            new WorkflowDef("plan_to_render",    "Plan to Render",
+                            "Capture plan view · place the camera\n· AI renders the space from that point",
+                            AccentPlan,  "20 cr", "/api/render/floor-plan"),
+
             new WorkflowDef("space_to_render",   "Space to Render",
                             "Capture active space · select style · send\nto TelnoNo AI for interior styling",
                             AccentSpace, "10 cr", "/api/render/space"),
@@ -166,8 +170,8 @@ namespace WelmeTix
             };
 
             TableRow currentRow = null;
-            // A new row starts on every even index, so cards fill left to right in pairs. With
-            // three workflows the second row holds one card plus a placeholder.
+            // A new row starts on every even index, so cards fill left to right in pairs. With an
+            // odd number of workflows the last row holds one card plus a placeholder.
             for (int i = 0; i < Workflows.Length; i++)
             {
                 if (i % 2 == 0)
@@ -327,7 +331,9 @@ namespace WelmeTix
         void OpenWorkflow(string workflowId, string endpoint)
         {
             Form panel = null;
-            if (workflowId == "space_to_render")
+            if (workflowId == "plan_to_render")
+                panel = new PlanToRenderPanel(endpoint);
+            else if (workflowId == "space_to_render")
                 panel = new SpaceToRenderPanel(endpoint);
             else if (workflowId == "sketch_to_render")
                 panel = new SketchToRenderPanel(endpoint);

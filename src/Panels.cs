@@ -33,7 +33,7 @@ namespace WelmeTix
     // SPACE TO INTERIOR PANEL
     // Captures active viewport screenshot + sends space context
     // ═══════════════════════════════════════════════════════════════════
-    public class SpaceToRenderPanel : Form
+    public class SpaceToInteriorPanel : Form
     {
         // UI controls
         TextArea    _prompt;
@@ -57,7 +57,7 @@ namespace WelmeTix
         /// The endpoint is stored but this panel calls SpaceToRenderAsync directly, so the route
         /// sent depends on that client method.
         /// </summary>
-        public SpaceToRenderPanel(string endpoint)
+        public SpaceToInteriorPanel(string endpoint)
         {
             _endpoint = endpoint;
             Title             = "TelnoNo  ·  Space to Render";
@@ -395,6 +395,7 @@ namespace WelmeTix
                     Application.Instance.Invoke(() =>
                     {
                         _previewLabel.Text = "✓ Render complete. Saved to: " + localPath;
+                        _previewLabel.TextColor = RM.TextDim;
                         try
                         {
                             using (var ms3 = new System.IO.MemoryStream(imageBytesCopy))
@@ -413,8 +414,7 @@ namespace WelmeTix
                     Application.Instance.Invoke(() =>
                     {
                         _previewLabel.Text = "✗ Error: " + err;
-                        // The label is set to red on failure but never reset on success, so later
-                        // success messages also appear in red.
+                        // A later success puts the label's normal colour back.
                         _previewLabel.TextColor = RM.Red;
                     });
                     RhinoApp.WriteLine("TelnoNo: Generation failed - " + err);

@@ -204,6 +204,7 @@ namespace WelmeTix
                 Log("ACCOUNT: " + raw);
                 string name = JFind(raw, "name");
                 if (!string.IsNullOrEmpty(name)) Session.UserName = name;
+                if (int.TryParse(JFind(raw, "id"), out int id)) Session.UserId = id;
                 Session.Save();
             }
             catch (Exception ex) { Log("Account error: " + ex.Message); }
@@ -349,7 +350,7 @@ namespace WelmeTix
                 throw new Exception("No image URL found. Response: " + resp.Substring(0, Math.Min(300, resp.Length)));
             // Make absolute if needed
             if (!imgUrl.StartsWith("http"))
-                imgUrl = "https://api.rendercloud.example" + (imgUrl.StartsWith("/") ? "" : "/") + imgUrl;
+                imgUrl = Session.BaseUrl + (imgUrl.StartsWith("/") ? "" : "/") + imgUrl;
             Log("Image URL: " + imgUrl);
             return imgUrl;
         }
@@ -365,6 +366,29 @@ namespace WelmeTix
             byte[] bytes = await Task.Run(() => wc.DownloadData(imageUrl), ct);
             wc.Dispose();
             return bytes;
+        }
+
+        /// <summary>
+        /// Space to Interior: each argument goes as a form field with the image under "image",
+        /// then the render is polled and downloaded. Failures come back as Success false.
+        /// </summary>
+        public async Task<SpaceRenderResult> SpaceToRenderAsync(
+            string prompt, byte[] image, string fileName,
+            string roomState, string renderStyle, string viewType, string timeOfDay)
+        {
+            var fields = new System.Collections.Generic.Dictionary<string, string>
+            {
+                { "prompt", prompt }, { "file_name", fileName }, { "room_state", roomState },
+                { "render_style", renderStyle }, { "view_type", viewType }, { "time_of_day", timeOfDay },
+            };
+            var progress = new Progress<string>(Log);
+            try
+            {
+                int id = await SubmitRenderAsync(R_RENDER_SPACE, image, "image", fields, null, progress, CancellationToken.None);
+                string url = await PollRenderAsync(id, progress, CancellationToken.None);
+                return new SpaceRenderResult { Success = true, ImageBytes = await DownloadAsync(url, progress, CancellationToken.None) };
+            }
+            catch (Exception ex) { return new SpaceRenderResult { Error = "Render failed.", Message = ex.Message }; }
         }
 
         public async Task<string> FetchRendersListRawAsync()
@@ -422,5 +446,13 @@ namespace WelmeTix
         }
 
         private string Url(string route) => Session.BaseUrl + route;
+    }
+
+    public class SpaceRenderResult
+    {
+        public bool Success;
+        public byte[] ImageBytes;
+        public string Error;
+        public string Message;
     }
 }

@@ -6,7 +6,7 @@ using Eto.Forms;
 namespace WelmeTix
 {
     [System.Runtime.InteropServices.Guid("B2C3D4E5-F6A7-8901-BCDE-F12345678901")]
-    public class TelnoNoCommand : Command
+    public class TelnoNoCommand : Rhino.Commands.Command
     {
         public override string EnglishName => "TelnoNo";
         public static TelnoNoCommand Instance { get; private set; }

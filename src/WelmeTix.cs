@@ -1,3 +1,4 @@
+using System;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
@@ -21,10 +22,18 @@ namespace WelmeTix
     /// </summary>
     public static class Session
     {
-        public const string BaseUrl = "https://api.rendercloud.example";
+        /// <summary>
+        /// The service address: the environment variable TELNONO_API_URL where it is set.
+        /// </summary>
+        public static string BaseUrl =>
+            Environment.GetEnvironmentVariable("TELNONO_API_URL") ?? "https://api.rendercloud.example";
         public static string Token { get; set; } = "";
         public static string UserName { get; set; } = "";
         public static int Credits { get; set; } = 0;
+        /// <summary>
+        /// The signed-in account's id. 0 means nobody is signed in.
+        /// </summary>
+        public static int UserId { get; set; } = 0;
         /// <summary>
         /// An empty or whitespace-only token counts as signed out.
         /// </summary>
@@ -37,6 +46,7 @@ namespace WelmeTix
             s.SetString("token", Token ?? "");
             s.SetString("userName", UserName ?? "");
             s.SetInteger("credits", Credits);
+            s.SetInteger("userId", UserId);
         }
         public static void Load()
         {
@@ -45,11 +55,12 @@ namespace WelmeTix
             Token    = s.GetString("token", "");
             UserName = s.GetString("userName", "");
             Credits  = s.GetInteger("credits", 0);
+            UserId   = s.GetInteger("userId", 0);
         }
         public static void Clear()
         {
             // Clear also persists, so the emptied token survives a restart.
-            Token = ""; UserName = ""; Credits = 0;
+            Token = ""; UserName = ""; Credits = 0; UserId = 0;
             Save();
         }
     }

@@ -788,7 +788,6 @@ namespace WelmeTix
             _progressBar.Value = 0;
 
             int total = Batch.Count, done = 0;
-            var results = new List<(string name, byte[] input, byte[] result)>();
 
             try
             {
@@ -838,7 +837,9 @@ namespace WelmeTix
                     // outside a using block.
                     api.Dispose();
 
-                    results.Add((entry.name, entry.input, result));
+                    // Each finished render goes into Batch at once, so Save All finds it even
+                    // after a later cancel or error.
+                    Batch[i] = (entry.name, entry.input, result);
                     done++;
 
                     // Thumbnails and history are touched from the UI thread, because the code
@@ -849,10 +850,6 @@ namespace WelmeTix
                     });
                 }
 
-                // Batch is replaced with the rendered results only after every item succeeds. On
-                // cancel or error, Batch keeps its null-result entries, so Save All finds nothing
-                // even when done > 0.
-                Batch.Clear(); Batch.AddRange(results);
                 _progressBar.Value = 100;
                 _saveBtn.Enabled   = true;
                 SetStatus($"{done} renders complete  ·  click Save All to export", Green);
@@ -870,8 +867,7 @@ namespace WelmeTix
             {
                 SetStatus("Cancelled.", TextDim);
                 _progressBar.Value = 0;
-                // The Save button is enabled if any item finished. However, results rendered
-                // before a cancel or error are never copied into Batch, which OnSaveAll reads.
+                // The Save button is enabled if any item finished; those results are in Batch.
                 _saveBtn.Enabled = done > 0;
             }
             catch (Exception ex)
@@ -1057,7 +1053,7 @@ namespace WelmeTix
                 _cancelBtn.Enabled  = busy;
             });
 
-        protected static DropDown MakeDD(string[] items, int sel, int width)
+        protected static DropDown MakeDD(string[] items, int sel = 0, int width = 0)
         {
             var dd = new DropDown { BackgroundColor = BgInput, TextColor = TextPrimary };
             if (width > 0) dd.Width = width;

@@ -1,0 +1,31 @@
+// Stand-in for the Rhino API (RhinoCommon), not Rhino itself: points and vectors.
+using System.Globalization;
+
+namespace Rhino.Geometry
+{
+    public struct Point3d
+    {
+        public double X, Y, Z;
+
+        public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
+        public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+
+        public override string ToString() => Format(X, Y, Z);
+
+        internal static string Format(double x, double y, double z) =>
+            string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", x, y, z);
+    }
+
+    public struct Vector3d
+    {
+        public double X, Y, Z;
+
+        public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
+
+        public override string ToString() => Point3d.Format(X, Y, Z);
+    }
+}

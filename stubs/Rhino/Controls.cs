@@ -132,7 +132,14 @@ namespace RhinoHost
             }
         }
 
-        protected override SD.Size Natural() => ((WF.PictureBox)Native).Image?.Size ?? SD.Size.Empty;
+        /// <summary>The image's size, or with one side fixed, the other side in the image's proportion.</summary>
+        protected override SD.Size Natural()
+        {
+            var size = ((WF.PictureBox)Native).Image?.Size ?? SD.Size.Empty;
+            if (size.IsEmpty || (FixedWidth < 0) == (FixedHeight < 0)) return size;
+            return FixedHeight >= 0 ? new SD.Size(size.Width * FixedHeight / size.Height, FixedHeight)
+                                    : new SD.Size(FixedWidth, size.Height * FixedWidth / size.Width);
+        }
     }
 
     public class ProgressBarHandler : ControlHandler

@@ -32,8 +32,10 @@ namespace RhinoHost
                 if (handler != null && handler.IsInterface)
                     Add(handler, () => HandlerProxy.Create(handler, type));
             }
-            Add(typeof(Pen.IHandler), () => HandlerProxy.Create(typeof(Pen.IHandler), typeof(Pen)));
-            Add(typeof(SolidBrush.IHandler), () => HandlerProxy.Create(typeof(SolidBrush.IHandler), typeof(SolidBrush)));
+            // Eto asks for these by their handler type, so they are registered under it.
+            Add(() => (GraphicsPath.IHandler)HandlerProxy.Create(typeof(GraphicsPath.IHandler), typeof(GraphicsPath)));
+            Add(() => (Pen.IHandler)HandlerProxy.Create(typeof(Pen.IHandler), typeof(Pen)));
+            Add(() => (SolidBrush.IHandler)HandlerProxy.Create(typeof(SolidBrush.IHandler), typeof(SolidBrush)));
         }
     }
 
@@ -199,7 +201,8 @@ namespace RhinoHost
             return new SD.Size(fixedWidth >= 0 ? fixedWidth : natural.Width, fixedHeight >= 0 ? fixedHeight : natural.Height);
         }
 
-        protected bool HasFixedHeight => fixedHeight >= 0;
+        protected int FixedWidth => fixedWidth;
+        protected int FixedHeight => fixedHeight;
         protected virtual SD.Size Natural() => Native.GetPreferredSize(SD.Size.Empty);
 
         public void Arrange(SD.Rectangle bounds, SD.Color behind)
@@ -277,6 +280,7 @@ namespace RhinoHost
             content.Arrange(new SD.Rectangle(at.X, at.Y,
                 ExpandContentWidth ? Math.Max(width, inner.Width) : inner.Width,
                 ExpandContentHeight ? Math.Max(height, inner.Height) : inner.Height), Back);
+            Native.PerformLayout();
         }
     }
 
@@ -408,8 +412,8 @@ namespace RhinoHost
         }
 
         /// <summary>
-        /// Sizes the window to its content (fixed sizes and MinimumSize first) when first shown; later
-        /// only a fixed-size window without a set Height follows its content's height.
+        /// Sizes the window to its content (fixed sizes and MinimumSize first) when first shown; after
+        /// that a window the user can't resize keeps following its content.
         /// </summary>
         void Fit(bool first)
         {
@@ -418,8 +422,7 @@ namespace RhinoHost
             want = new SD.Size(Math.Min(Math.Max(want.Width, MinimumSize.Width), area.Width - 16),
                                Math.Min(Math.Max(want.Height, MinimumSize.Height), area.Height - 40));
             arranging = true;
-            if (first) Form.ClientSize = want;
-            else if (!Resizable && !HasFixedHeight) Form.ClientSize = new SD.Size(Form.ClientSize.Width, want.Height);
+            if (first || !Resizable) Form.ClientSize = want;
             arranging = false;
             Paint(SD.SystemColors.Control);
             ArrangeContent(Form.ClientSize);

@@ -24,8 +24,6 @@ namespace Rhino.Geometry
 
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
-        public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
-
         public override string ToString() => Point3d.Format(X, Y, Z);
     }
 }

@@ -19,7 +19,6 @@ namespace RhinoHost
 
         public LabelHandler() : base(new WF.Label { AutoSize = false }) { }
 
-        public WrapMode Wrap { get; set; }
         public TextAlignment TextAlignment { get => align; set { align = value; Align(); } }
         public VerticalAlignment VerticalAlignment { get => verticalAlign; set { verticalAlign = value; Align(); } }
 
@@ -157,7 +156,7 @@ namespace RhinoHost
     {
         WF.TrackBar Bar => (WF.TrackBar)Native;
 
-        public SliderHandler() : base(new WF.TrackBar { TickStyle = WF.TickStyle.None })
+        public SliderHandler() : base(new WF.TrackBar { TickStyle = WF.TickStyle.None, AutoSize = false })
         {
             Bar.ValueChanged += (s, e) => Raise("ValueChanged", EventArgs.Empty);
         }
@@ -179,10 +178,6 @@ namespace RhinoHost
                 Raise("Paint", new PaintEventArgs(graphics, new RectangleF(clip.X, clip.Y, clip.Width, clip.Height)));
             };
         }
-
-        public void Create() { }
-        public void Create(bool largeCanvas) { }
-        public void Update(Rectangle rect) => Native.Invalidate();
 
         class Canvas : WF.Panel
         {

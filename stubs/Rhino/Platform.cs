@@ -175,11 +175,7 @@ namespace RhinoHost
         }
         public Color BackgroundColor { get => back; set { back = value; Relayout(); } }
         public Color TextColor { get => text; set { text = value; Relayout(); } }
-        public Font Font
-        {
-            get => null;
-            set { Native.Font = ((FontHandler)HandlerProxy.TargetOf(value.Handler)).Native; Relayout(); }
-        }
+        public Font Font { set { Native.Font = ((FontHandler)HandlerProxy.TargetOf(value.Handler)).Native; Relayout(); } }
         public string Text { get => Native.Text; set { Native.Text = value; Relayout(); } }
         public void Focus() => Native.Focus();
         public void Invalidate(bool invalidateChildren) => Native.Invalidate(invalidateChildren);
@@ -391,7 +387,6 @@ namespace RhinoHost
             get => Form.FormBorderStyle == WF.FormBorderStyle.Sizable;
             set { Form.FormBorderStyle = value ? WF.FormBorderStyle.Sizable : WF.FormBorderStyle.FixedSingle; Form.MaximizeBox = value; }
         }
-        public float LogicalPixelSize => 1;
 
         public void Show()
         {

@@ -38,12 +38,6 @@ namespace RenderCloud
             new Thread(AcceptLoop) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            _listener.Stop();
-            _listener.Close();
-        }
-
         private void AcceptLoop()
         {
             while (_listener.IsListening)

@@ -39,7 +39,8 @@ namespace WelmeTix.Tests
         static void Render(WorkflowPanelBase panel)
         {
             Ui.Click(Ui.Button(panel, "Render"));
-            Ui.WaitFor(() => Status(panel).StartsWith("1 renders complete"));
+            int count = Batch(panel).Count;
+            Ui.WaitFor(() => Status(panel).StartsWith(count + " renders complete"));
         }
 
 
@@ -81,32 +82,38 @@ namespace WelmeTix.Tests
         }
 
         [Fact]
-        public void SpaceRenderSendsItsFieldsAndShowsSavesAndPreviewsTheResult()
+        public void SpaceRenderSendsItsFieldsAndShowsSavesAndPreviewsTheResults()
         {
             var panel = Open<SpaceToRenderPanel>("Space to Render");
             Ui.Service.Credits = 30;
-            Tick(panel, "Active Viewport");
+            Tick(panel, "Active Viewport", "Kitchen");
             Ui.Click(Ui.Button(panel, "Capture Viewport"));
             Render(panel);
 
-            var sent = Ui.Service.Renders.Last();
-            Assert.Equal(("space", "image"), (sent.Route, sent.ImageField));
-            Assert.Equal(("6", "1", "1"), (sent.Fields["style_id"], sent.Fields["room_type_id"], sent.Fields["furnishing_type_id"]));
+            var sent = Ui.Service.Renders.Skip(Ui.Service.Renders.Count - 2).ToList();
+            Assert.All(sent, r => Assert.Equal(("space", "image"), (r.Route, r.ImageField)));
+            Assert.Equal(("6", "1", "1"), (sent[0].Fields["style_id"], sent[0].Fields["room_type_id"], sent[0].Fields["furnishing_type_id"]));
             Ui.WaitFor(() => panel.Children.OfType<Label>().Any(l => l.Text == "30 credits"));
-            byte[] result = Batch(panel)[0].result;
-            Assert.Equal(sent.Result, result);
+            var results = Batch(panel).Select(b => b.result).ToList();
+            Assert.Equal(sent.Select(r => r.Result), results);
 
             string file = Path.Combine(Ui.Folder, "one.jpg");
             Ui.ClickLater(Ui.Button(panel, "Save"));
             Ui.AnswerDialog(file);
             Ui.WaitFor(() => File.Exists(file));
-            Assert.Equal(result, File.ReadAllBytes(file));
+            Assert.Equal(results[0], File.ReadAllBytes(file));
+
+            string folder = Directory.CreateDirectory(Path.Combine(Ui.Folder, "all")).FullName;
+            Ui.ClickLater(Ui.Button(panel, "Save All"));
+            Ui.AnswerDialog(folder);
+            Ui.WaitFor(() => Status(panel).StartsWith("Saved 2 files"));
+            Assert.Equal(results[1], File.ReadAllBytes(Path.Combine(folder, "telnono_Kitchen.jpg")));
 
             var thumb = Ui.Run(() => ((StackLayout)Ui.Member(panel, "_outputRow")).Children.OfType<ImageView>().First());
             Ui.Press(thumb);
             var preview = Ui.Run(() => Ui.Windows<Form>().Single(f => f.Title == "TelnoNo  ·  Active Viewport"));
             Assert.Equal(new Size(1024, 1024), Ui.Run(() => ((ImageView)preview.Content).Image.Size));
-            Assert.Single(Ui.Run(() => ((StackLayout)Ui.Member(panel, "_historyRow")).Items));
+            Assert.Equal(2, Ui.Run(() => ((StackLayout)Ui.Member(panel, "_historyRow")).Items.Count));
         }
 
         [Fact]
@@ -220,6 +227,23 @@ namespace WelmeTix.Tests
             Assert.Equal(normal, Ui.Run(() => preview.TextColor));
             var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport.Size;
             Assert.Equal(new Size(viewport.Width, viewport.Width * 9 / 16), Ui.Run(() => Ui.Find<ImageView>(panel).Image.Size));
+        }
+
+        [Fact]
+        public void HistoryKeepsTheTwelveNewestNewestFirst()
+        {
+            var panel = Ui.Run(() => { var p = new SketchToRenderPanel("/api/render/sketch"); p.Show(); return p; });
+            var add = typeof(WorkflowPanelBase).GetMethod("AddHistory", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            for (int i = 1; i <= 13; i++)
+                using (var bitmap = new System.Drawing.Bitmap(i, 1))
+                using (var jpeg = new MemoryStream())
+                {
+                    bitmap.Save(jpeg, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    Ui.Run(() => add.Invoke(panel, new object[] { jpeg.ToArray(), "render " + i }));
+                }
+
+            var widths = Ui.Run(() => ((StackLayout)Ui.Member(panel, "_historyRow")).Children.OfType<ImageView>().Select(v => v.Image.Width).ToList());
+            Assert.Equal(Enumerable.Range(2, 12).Reverse(), widths);
         }
     }
 }

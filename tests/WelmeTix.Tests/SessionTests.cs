@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using Rhino.Display;
 using Rhino;
 using Xunit;
 

@@ -43,7 +43,6 @@ namespace WelmeTix.Tests
             Ui.WaitFor(() => Status(panel).StartsWith(count + " renders complete"));
         }
 
-
         [Fact]
         public void EachCardOpensItsWorkflowAndBackReturnsToTheCards()
         {

@@ -299,9 +299,7 @@ namespace RhinoHost
         }
 
         public void SetColumnScale(int column, bool scale) => columnScale[column] = scale;
-        public bool GetColumnScale(int column) => columnScale[column];
         public void SetRowScale(int row, bool scale) => rowScale[row] = scale;
-        public bool GetRowScale(int row) => rowScale[row];
 
         public void Add(Control control, int x, int y)
         {
@@ -309,12 +307,6 @@ namespace RhinoHost
             cells[x, y] = Of(control);
             if (cells[x, y] != null) Native.Controls.Add(cells[x, y].Native);
             Relayout();
-        }
-
-        public void Move(Control control, int x, int y)
-        {
-            Remove(control);
-            Add(control, x, y);
         }
 
         public void Remove(Control control)

@@ -25,13 +25,13 @@ namespace Rhino.Display
 
     public class ViewTable
     {
-        public RhinoView ActiveView { get; set; } = new RhinoView();
+        public RhinoView ActiveView { get; } = new RhinoView();
     }
 
     public class RhinoViewport
     {
-        public string Name { get; set; } = "Perspective";
-        public Size Size { get; set; } = new Size(800, 600);
+        public string Name { get; } = "Perspective";
+        public Size Size { get; } = new Size(800, 600);
         public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Shaded");
         public Point3d CameraLocation { get; private set; } = new Point3d(30, -40, 25);
         public Vector3d CameraDirection { get; private set; } = new Vector3d(-30, 40, -25);

@@ -13,7 +13,7 @@ namespace Rhino
         static RhinoDoc _active;
 
         /// <summary>The one open document, created on first use.</summary>
-        public static RhinoDoc ActiveDoc { get => _active ?? (_active = new RhinoDoc()); set => _active = value; }
+        public static RhinoDoc ActiveDoc => _active ?? (_active = new RhinoDoc());
 
         public ViewTable Views { get; } = new ViewTable();
         public NamedViewTable NamedViews { get; } = new NamedViewTable();
@@ -31,7 +31,7 @@ namespace Rhino.DocObjects
             CameraUp = up; LensLength = lens; IsParallelProjection = parallel;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
         public Point3d CameraLocation { get; }
         public Vector3d CameraDirection { get; }
         public Vector3d CameraUp { get; }

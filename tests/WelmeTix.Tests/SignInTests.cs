@@ -26,7 +26,7 @@ namespace WelmeTix.Tests
         [Fact]
         public void TelnoNoOpensOneWindowAndASavedTokenSkipsSignIn()
         {
-            var signIn = OpenSignIn();
+            OpenSignIn();
             Ui.Run(() => RhinoApp.RunScript("TelnoNo", true));
             Assert.Single(Ui.Windows<Form>());
             Ui.CloseAll();

@@ -373,8 +373,8 @@ namespace WelmeTix
             _captureBtn.Click += OnCapture;
             _renderBtn.Click  += OnRender;
             _cancelBtn.Click  += (s, e) => {
-                _cts?.Cancel();
                 SetStatus("Cancelling...", Red);
+                _cts?.Cancel();
             };
 
             var actionSec = new Panel

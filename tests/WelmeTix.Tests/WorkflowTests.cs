@@ -175,6 +175,7 @@ namespace WelmeTix.Tests
             Ui.WaitFor(() => Status(panel).StartsWith("[2/2]"));
             Ui.Click(Ui.Button(panel, "Cancel"));
             Ui.WaitFor(() => Ui.Button(panel, "Save All").Enabled && Ui.Button(panel, "Render").Enabled);
+            Assert.Equal("Cancelled.", Status(panel));
 
             string file = Path.Combine(Ui.Folder, "all.jpg");
             Ui.ClickLater(Ui.Button(panel, "Save All"));

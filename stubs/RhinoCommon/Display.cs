@@ -30,7 +30,6 @@ namespace Rhino.Display
 
     public class RhinoViewport
     {
-        public string Name { get; } = "Perspective";
         public Size Size { get; } = new Size(800, 600);
         public DisplayModeDescription DisplayMode { get; set; } = DisplayModeDescription.FindByName("Shaded");
         public Point3d CameraLocation { get; private set; } = new Point3d(30, -40, 25);
@@ -62,8 +61,7 @@ namespace Rhino.Display
 
     public class RhinoView
     {
-        public RhinoViewport MainViewport { get; } = new RhinoViewport();
-        public RhinoViewport ActiveViewport => MainViewport;
+        public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
 
         public void Redraw() { }
 
@@ -73,12 +71,12 @@ namespace Rhino.Display
         /// </summary>
         public Bitmap CaptureToBitmap(Size size)
         {
-            var vp = MainViewport;
+            var vp = ActiveViewport;
             var loc = vp.CameraLocation;
             var dir = vp.CameraDirection;
             string[] text =
             {
-                vp.Name, "Camera: " + Show(loc.X, loc.Y, loc.Z), "Target direction: " + Show(dir.X, dir.Y, dir.Z),
+                "Perspective", "Camera: " + Show(loc.X, loc.Y, loc.Z), "Target direction: " + Show(dir.X, dir.Y, dir.Z),
                 "Display: " + vp.DisplayMode?.EnglishName, vp.IsParallelProjection ? "Parallel" : "Perspective " + Show(vp.Camera35mmLensLength) + "mm"
             };
             var bmp = new Bitmap(size.Width, size.Height);

@@ -1,6 +1,4 @@
 // Stand-in for the Rhino API (RhinoCommon), not Rhino itself: points and vectors.
-using System.Globalization;
-
 namespace Rhino.Geometry
 {
     public struct Point3d
@@ -11,11 +9,6 @@ namespace Rhino.Geometry
 
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-
-        public override string ToString() => Format(X, Y, Z);
-
-        internal static string Format(double x, double y, double z) =>
-            string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", x, y, z);
     }
 
     public struct Vector3d
@@ -23,7 +16,5 @@ namespace Rhino.Geometry
         public double X, Y, Z;
 
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-
-        public override string ToString() => Point3d.Format(X, Y, Z);
     }
 }

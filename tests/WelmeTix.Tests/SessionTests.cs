@@ -87,8 +87,7 @@ namespace WelmeTix.Tests
 
             using (var image = System.Drawing.Image.FromStream(new MemoryStream(jpeg)))
                 Assert.Equal(new System.Drawing.Size(640, 360), image.Size);
-            Assert.Equal(location.ToString(), viewport.CameraLocation.ToString());
-            Assert.Equal(direction.ToString(), viewport.CameraDirection.ToString());
+            Assert.Equal((location, direction), (viewport.CameraLocation, viewport.CameraDirection));
             var ex = Assert.Throws<InvalidOperationException>(() => ViewportCapture.CaptureNamedView("Nowhere"));
             Assert.Contains("Named view not found", ex.Message);
         }

@@ -70,13 +70,13 @@ namespace WelmeTix.Tests
             Ui.Click(Ui.Button(panel, "↺"));
             Assert.Equal(2, Ui.Run(() => panel.Children.OfType<CheckBox>().Count(c => c.Checked == true)));
             var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
-            string camera = viewport.CameraLocation.ToString();
+            var camera = viewport.CameraLocation;
             Ui.Run(() => ((DropDown)Ui.Member(panel, "RatioDropDown")).SelectedIndex = 1);
             Ui.Click(Ui.Button(panel, "Capture Viewport"));
 
             Assert.Equal("2 captured  ·  ready to render", Status(panel));
             Assert.All(Batch(panel), b => Assert.Equal(new System.Drawing.Size(1365, 768), SizeOf(b.input)));
-            Assert.Equal(camera, viewport.CameraLocation.ToString());
+            Assert.Equal(camera, viewport.CameraLocation);
             Assert.True(Ui.Run(() => ((ImageView)Ui.Member(panel, "_leftCapturePreview")).Visible && Ui.Button(panel, "Render").Enabled));
         }
 

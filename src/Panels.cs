@@ -286,7 +286,7 @@ namespace WelmeTix
                 }
 
                 // Capture 16:9 view
-                var bmp = view.CaptureToBitmap(new System.Drawing.Size(w, h));
+                using var bmp = view.CaptureToBitmap(new System.Drawing.Size(w, h));
                 if (bmp == null)
                 {
                     Application.Instance.Invoke(() =>
@@ -367,9 +367,9 @@ namespace WelmeTix
                 // Map dropdown values to backend engine acceptable strings
                 string roomState = _ddRoomState.SelectedIndex == 1 ? "empty" : "furnished";
                 // The labels and the values sent differ: CONCEPTUAL is sent as "graphic" and
-                // ARCHITECTURAL as "line". The Rendering Type dropdown is never read, so it does
-                // not affect the request.
+                // ARCHITECTURAL as "line".
                 string renderStyle = _ddRenderStyle.SelectedIndex switch { 1 => "graphic", 2 => "line", _ => "realistic" };
+                string renderingType = _ddRenderingType.SelectedIndex switch { 1 => "photorealistic", 2 => "watercolor", _ => "sketch" };
                 string viewType = _ddViewType.SelectedIndex switch { 1 => "isometric", 2 => "parallel", 3 => "top_view", _ => "perspective" };
                 string timeOfDay = _ddTimeOfDay.SelectedIndex switch { 1 => "morning", 2 => "dusk", 3 => "night", _ => "afternoon" };
 
@@ -379,6 +379,7 @@ namespace WelmeTix
                     "capture.png",
                     roomState,
                     renderStyle,
+                    renderingType,
                     viewType,
                     timeOfDay
                 );

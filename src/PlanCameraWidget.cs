@@ -104,8 +104,10 @@ namespace WelmeTix
             // that case.
             try
             {
+                var previous = _planBitmap;
                 using (var stream = new MemoryStream(jpegBytes))
                     _planBitmap = new Bitmap(stream);
+                previous?.Dispose();
 
                 // Reset camera to centre
                 CameraX   = 0.5f;
@@ -185,7 +187,7 @@ namespace WelmeTix
             float  rx = (float)(cx + Math.Cos(rad + halfAngle) * coneLen);
             float  ry = (float)(cy + Math.Sin(rad + halfAngle) * coneLen);
 
-            var cone = new GraphicsPath();
+            using var cone = new GraphicsPath();
             cone.MoveTo(cx, cy);
             cone.LineTo(lx, ly);
             cone.LineTo(rx, ry);
@@ -194,7 +196,7 @@ namespace WelmeTix
             // This is the same blue as the arrow at an alpha of 60, so the plan stays visible
             // beneath the fan.
             g.FillPath(Color.FromArgb(26, 69, 204, 60), cone);
-            g.DrawPath(new Pen(Blue, 1f), cone);
+            using (var pen = new Pen(Blue, 1f)) g.DrawPath(pen, cone);
 
             // Camera dot
             float dot = 7f;
@@ -202,7 +204,7 @@ namespace WelmeTix
             g.FillEllipse(White, cx - 3, cy - 3, 6, 6);
 
             // Arrow line
-            g.DrawLine(new Pen(Blue, 2f), cx, cy, ax, ay);
+            using (var pen = new Pen(Blue, 2f)) g.DrawLine(pen, cx, cy, ax, ay);
         }
     }
 }

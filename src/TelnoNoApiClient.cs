@@ -361,10 +361,9 @@ namespace WelmeTix
             Log("Downloading: " + imageUrl);
             // A separate WebClient with no Authorization header, so the shared client's headers
             // are not touched.
-            var wc = new WebClient();
+            using var wc = new WebClient();
             wc.Headers[HttpRequestHeader.Accept] = "image/jpeg,image/*,*/*";
             byte[] bytes = await Task.Run(() => wc.DownloadData(imageUrl), ct);
-            wc.Dispose();
             return bytes;
         }
 
@@ -374,12 +373,13 @@ namespace WelmeTix
         /// </summary>
         public async Task<SpaceRenderResult> SpaceToRenderAsync(
             string prompt, byte[] image, string fileName,
-            string roomState, string renderStyle, string viewType, string timeOfDay)
+            string roomState, string renderStyle, string renderingType, string viewType, string timeOfDay)
         {
             var fields = new System.Collections.Generic.Dictionary<string, string>
             {
                 { "prompt", prompt }, { "file_name", fileName }, { "room_state", roomState },
-                { "render_style", renderStyle }, { "view_type", viewType }, { "time_of_day", timeOfDay },
+                { "render_style", renderStyle }, { "rendering_type", renderingType },
+                { "view_type", viewType }, { "time_of_day", timeOfDay },
             };
             var progress = new Progress<string>(Log);
             try

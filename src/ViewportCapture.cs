@@ -59,7 +59,7 @@ namespace WelmeTix
             if (bitmap == null)
                 throw new InvalidOperationException("Viewport capture returned null.");
 
-            return BitmapToJpeg(bitmap);
+            using (bitmap) return BitmapToJpeg(bitmap);
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace WelmeTix
                 if (bitmap == null)
                     throw new InvalidOperationException($"Capture returned null for named view: {namedViewName}");
 
-                return BitmapToJpeg(bitmap);
+                using (bitmap) return BitmapToJpeg(bitmap);
             }
             finally
             {

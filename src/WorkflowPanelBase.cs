@@ -827,15 +827,12 @@ namespace WelmeTix
                         }));
 
                     SetStatus($"Submitting {name}...", Blue);
-                    var api      = new TelnoNoApiClient();
+                    using var api = new TelnoNoApiClient();
                     int promptId = await api.SubmitRenderAsync(
                         _endpoint, entry.input, ImageFieldName,
                         fields, refImg, progress, _cts.Token);
                     string path  = await api.PollRenderAsync(promptId, progress, _cts.Token);
                     byte[] result = await api.DownloadAsync(path, progress, _cts.Token);
-                    // Dispose is not reached if a call throws or is cancelled, because it sits
-                    // outside a using block.
-                    api.Dispose();
 
                     // Each finished render goes into Batch at once, so Save All finds it even
                     // after a later cancel or error.
@@ -855,11 +852,10 @@ namespace WelmeTix
                 SetStatus($"{done} renders complete  ·  click Save All to export", Green);
 
                 // Refresh credits
-                var cApi = new TelnoNoApiClient();
+                using var cApi = new TelnoNoApiClient();
                 // Credits are re-fetched only after a fully successful batch. If this call fails,
                 // the catch below reports an error even though the renders completed.
                 int credits = await cApi.FetchCreditsAsync();
-                cApi.Dispose();
                 Application.Instance.Invoke(() =>
                     _creditsLabel.Text = $"{credits} credits");
             }
@@ -948,9 +944,7 @@ namespace WelmeTix
             if (dlg.ShowDialog(this) != DialogResult.Ok) return;
             try
             {
-                // The source bitmap is not disposed here, so the file may stay locked until the
-                // bitmap is collected.
-                var src = new System.Drawing.Bitmap(dlg.FileName);
+                using var src = new System.Drawing.Bitmap(dlg.FileName);
                 using (var ms = new MemoryStream())
                 {
                     // Every supported input format is re-encoded to JPEG so the field sent to the
@@ -1000,10 +994,13 @@ namespace WelmeTix
             dlg.Filters.Add(new FileFilter("JPEG", ".jpg"));
             if (dlg.ShowDialog(this) == DialogResult.Ok)
             {
-                // Unlike the folder save, write errors here are not caught and propagate to the
-                // caller.
-                File.WriteAllBytes(dlg.FileName, jpg);
-                SetStatus($"Saved → {dlg.FileName}", Blue);
+                // A failed write is reported on the status line.
+                try
+                {
+                    File.WriteAllBytes(dlg.FileName, jpg);
+                    SetStatus($"Saved → {dlg.FileName}", Blue);
+                }
+                catch (Exception ex) { SetStatus($"Error: {ex.Message}", Red); }
             }
         }
 

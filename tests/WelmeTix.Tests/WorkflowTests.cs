@@ -96,6 +96,9 @@ namespace WelmeTix.Tests
             var results = Batch(panel).Select(b => b.result).ToList();
             Assert.Equal(sent.Select(r => r.Result), results);
 
+            Ui.ClickLater(Ui.Button(panel, "Save"));
+            Ui.AnswerDialog(Path.Combine(Ui.Folder, "missing", "one.jpg"));
+            Ui.WaitFor(() => Status(panel).StartsWith("Error: "));
             string file = Path.Combine(Ui.Folder, "one.jpg");
             Ui.ClickLater(Ui.Button(panel, "Save"));
             Ui.AnswerDialog(file);
@@ -216,6 +219,7 @@ namespace WelmeTix.Tests
             var preview = Ui.Label(panel, "✓ Viewport captured");
             var normal = Ui.Run(() => preview.TextColor);
             Ui.Run(() => preview.TextColor = Colors.Red);
+            Ui.Run(() => ((DropDown)Ui.Member(panel, "_ddRenderingType")).SelectedIndex = 2);
             Ui.Click(Ui.Button(panel, "generate"));
             Ui.WaitFor(() => preview.Text.StartsWith("✓ Render complete. Saved to: "));
 
@@ -223,7 +227,8 @@ namespace WelmeTix.Tests
             Assert.Equal(Path.GetTempPath(), Path.GetDirectoryName(path) + Path.DirectorySeparatorChar);
             var sent = Ui.Service.Renders.Last();
             Assert.Equal(sent.Result, File.ReadAllBytes(path));
-            Assert.Equal(("space", "image", "furnished", "afternoon"), (sent.Route, sent.ImageField, sent.Fields["room_state"], sent.Fields["time_of_day"]));
+            Assert.Equal(("space", "image", "furnished", "watercolor", "afternoon"),
+                         (sent.Route, sent.ImageField, sent.Fields["room_state"], sent.Fields["rendering_type"], sent.Fields["time_of_day"]));
             Assert.Equal(normal, Ui.Run(() => preview.TextColor));
             var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport.Size;
             Assert.Equal(new Size(viewport.Width, viewport.Width * 9 / 16), Ui.Run(() => Ui.Find<ImageView>(panel).Image.Size));

@@ -828,11 +828,11 @@ namespace WelmeTix
 
                     SetStatus($"Submitting {name}...", Blue);
                     using var api = new TelnoNoApiClient();
-                    int promptId = await api.SubmitRenderAsync(
+                    int renderId = await api.SubmitRenderAsync(
                         _endpoint, entry.input, ImageFieldName,
                         fields, refImg, progress, _cts.Token);
-                    string path  = await api.PollRenderAsync(promptId, progress, _cts.Token);
-                    byte[] result = await api.DownloadAsync(path, progress, _cts.Token);
+                    string imageUrl = await api.PollRenderAsync(renderId, progress, _cts.Token);
+                    byte[] result = await api.DownloadAsync(imageUrl, progress, _cts.Token);
 
                     // Each finished render goes into Batch at once, so Save All finds it even
                     // after a later cancel or error.

@@ -311,7 +311,7 @@ namespace WelmeTix
                 Application.Instance.Invoke(() =>
                 {
                     _captureStatus.Text      = "Ready to render.";
-                    _captureStatus.TextColor = Color.FromArgb(0x15, 0x80, 0x3D);
+                    _captureStatus.TextColor = RM.Green;
 
                     // Reconstruct bitmap from our own MemoryStream — not from Save()
                     try

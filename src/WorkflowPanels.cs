@@ -18,7 +18,7 @@ namespace WelmeTix
 
         protected override string WorkflowId    { get { return "plan_to_render"; } }
         protected override string WorkflowLabel { get { return "Plan to Render"; } }
-        protected override Color  AccentColor   { get { return Color.FromArgb(26, 69, 204, 255); } }
+        protected override Color  AccentColor   { get { return Blue; } }
         /// <summary>
         /// Credit cost per render for this mode; the other modes charge 10 or 15.
         /// </summary>

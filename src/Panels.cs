@@ -85,14 +85,13 @@ namespace WelmeTix
                 Padding         = new Padding(0),
             };
 
-            var root = new StackLayout
+            return new StackLayout
             {
                 Orientation     = Orientation.Vertical,
                 Spacing         = 0,
                 BackgroundColor = RM.BgDeep,
                 Items           = { new StackLayoutItem(blueBar, false), new StackLayoutItem(scroll, true) }
             };
-            return root;
         }
 
         Control BuildContent()
@@ -317,10 +316,7 @@ namespace WelmeTix
                     try
                     {
                         using (var ms2 = new System.IO.MemoryStream(captureBytesCopy))
-                        {
-                            var etoBmp = new Eto.Drawing.Bitmap(ms2);
-                            _previewImage.Image = etoBmp;
-                        }
+                            _previewImage.Image = new Eto.Drawing.Bitmap(ms2);
                     }
                     catch { }
 

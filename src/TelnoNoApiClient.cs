@@ -363,8 +363,7 @@ namespace WelmeTix
             // are not touched.
             using var wc = new WebClient();
             wc.Headers[HttpRequestHeader.Accept] = "image/jpeg,image/*,*/*";
-            byte[] bytes = await Task.Run(() => wc.DownloadData(imageUrl), ct);
-            return bytes;
+            return await Task.Run(() => wc.DownloadData(imageUrl), ct);
         }
 
         /// <summary>

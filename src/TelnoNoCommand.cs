@@ -29,7 +29,7 @@ namespace WelmeTix
             // The stored session is loaded before choosing between MainPanel and SignInPanel, so a
             // saved token skips sign-in.
             Session.Load();
-            Form panel = Session.IsLoggedIn ? (Form)new MainPanel() : new SignInPanel();
+            Form panel = Session.IsLoggedIn ? new MainPanel() : new SignInPanel();
             panel.Owner = RhinoEtoApp.MainWindow;
             _activePanel = panel;
             // Cleared on close so the next run opens a fresh panel.

@@ -1104,12 +1104,11 @@ namespace WelmeTix
 
         static Button MakeBtn(string text, Color bg, bool stretch)
         {
-            var b = new Button
+            return new Button
             {
                 Text = text, BackgroundColor = bg, TextColor = White,
                 Font = new Font("Consolas", 9f, FontStyle.Bold), Height = 36
             };
-            return b;
         }
 
         protected static Panel HSep(Color c)  => new Panel { BackgroundColor = c, Height = 1 };
